@@ -56,6 +56,6 @@ public static class Routes
 
     private static int RoadSteps(GameData data, string a, string b)
     {
-        return data.Roads(a).First(r => r.to == b).steps;
+        return data.Roads(a).First(r => r.Node == b).Steps;
     }
 }

@@ -1146,7 +1146,7 @@ namespace HeroesHaveJobs.Core.Town
             State.ExpeditionRuns != null && State.ExpeditionRuns.Any(e => e.Report == null && e.Node == nodeId);
 
         public bool ExpeditionSiteAllowed(MapNodeDef node) =>
-            node != null && node.Type != NodeType.Town
+            node != null && node.Type != NodeType.Village
             && (node.Type == NodeType.Dungeon || node.Type == NodeType.Poi
                 || node.Type == NodeType.Wilderness || node.Type == NodeType.Resource);
 
@@ -2418,6 +2418,29 @@ namespace HeroesHaveJobs.Core.Town
         // ---------------- the environment ----------------
 
         private DungeonConditionDef ConditionById(string id) => Data.DungeonConditions[id];
+
+        private IReadOnlyList<DungeonConditionDef> Conditions(IEnumerable<string> ids) => ids.Select(ConditionById).ToList();
+
+        /// <summary>The factor a site's conditions put on a party's power: each bonus raises it and each
+        /// penalty lowers it by its value, a class's condition only by that class's share of the party,
+        /// and a ward keeps the penalties off. Clamped to <see cref="GameData.ConditionClamp"/>.</summary>
+        private double ConditionMultiplier(IReadOnlyList<DungeonConditionDef> conditions, List<Hero> heroes,
+                                           List<ConditionEffect> breakdown, bool ward)
+        {
+            var total = 1d;
+            foreach (var condition in conditions)
+            {
+                if (ward && !condition.IsBonus) continue;
+                var share = condition.Classes == null || condition.Classes.Count == 0 ? 1d
+                    : heroes.Count == 0 ? 0d
+                    : (double)heroes.Count(h => condition.Classes.Contains(h.Class)) / heroes.Count;
+                var change = (condition.IsBonus ? 1d : -1d) * Math.Abs(condition.Value) * share;
+                if (change == 0d) continue;
+                breakdown?.Add(new ConditionEffect(condition, change));
+                total += change;
+            }
+            return Math.Max(Data.ConditionClamp.Min, Math.Min(Data.ConditionClamp.Max, total));
+        }
 
         /// <summary>What one dungeon condition did to a party's power.</summary>
         public readonly struct ConditionEffect

@@ -23,6 +23,43 @@ namespace HeroesHaveJobs.Core.Town
         public override string ToString() => Ok ? "ok" : Error;
     }
 
+    public enum HeroActivity
+    {
+        Idle,
+        Working,
+        Adventure,
+        Resting
+    }
+
+    public enum ExpeditionPhase
+    {
+        Outbound,
+        AtSite,
+        Returning,
+        Done
+    }
+
+    public enum GearShelf
+    {
+        Weapons,
+        Tools,
+        Jewelry
+    }
+
+    public enum VillageEventKind
+    {
+        ShopProduced,
+        UpgradeFinished,
+        HeroRecruited,
+        HeroDied,
+        DungeonCleared,
+        ExpeditionDeparted,
+        ExpeditionReturned,
+        HeroRested,
+        GameFinished,
+        RareVisitorArrived
+    }
+
     // --- village ---------------------------------------------------------------
 
     // A hero: in a profession, keeps a weapon.
