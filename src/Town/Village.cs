@@ -2431,7 +2431,7 @@ namespace HeroesHaveJobs.Core.Town
             foreach (var condition in conditions)
             {
                 if (ward && !condition.IsBonus) continue;
-                var share = condition.Classes == null || condition.Classes.Count == 0 ? 1d
+                var share = condition.Classes.Count == 0 ? 1d
                     : heroes.Count == 0 ? 0d
                     : (double)heroes.Count(h => condition.Classes.Contains(h.Class)) / heroes.Count;
                 var change = (condition.IsBonus ? 1d : -1d) * Math.Abs(condition.Value) * share;
