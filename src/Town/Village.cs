@@ -342,7 +342,7 @@ namespace HeroesHaveJobs.Core.Town
 
             var crafters = workers.Where(IsCrafter).ToList();
             if (crafters.Count == 0) return null;
-            if (StorageFull) return "Storehouse is full.";
+            if (StorageFull && crafters.Any(h => Data.Professions[h.Profession].Production.ItemTypes?.Count > 0)) return "Storehouse is full.";
 
             foreach (var group in crafters.GroupBy(h => h.Profession))
             {
@@ -2262,6 +2262,7 @@ namespace HeroesHaveJobs.Core.Town
                 if (VisitorInSlot(slot) == null) SeatVisitor(slot, quiet: false);
             }
             if (buildingId == "building.inn") AdmitWaitingWounded();
+            SyncRng();
             return Result.Success;
         }
 
