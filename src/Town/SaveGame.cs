@@ -29,11 +29,11 @@ public static class SaveGame
         }
 
         if (state == null || state.Rng == null) throw new InvalidDataException("The save file is empty.");
-        if (state.Version > 7)
+        if (state.Version > VillageState.CurrentVersion)
             throw new InvalidDataException("The save is from a newer version (" + state.Version + ").");
-        if (state.Version < 7)
+        if (state.Version < VillageState.CurrentVersion)
             throw new InvalidDataException("The save is from an earlier version of the game; start a new village.");
-        if (string.IsNullOrWhiteSpace(state.Name)) state.Name = "Hearthvale";
+        if (string.IsNullOrWhiteSpace(state.Name)) state.Name = Village.DefaultName;
         return Village.Load(data, state);
     }
 
@@ -51,7 +51,7 @@ public static class SaveGame
         }
 
         if (state == null) throw new InvalidDataException("The save file is empty.");
-        if (string.IsNullOrWhiteSpace(state.Name)) state.Name = "Hearthvale";
+        if (string.IsNullOrWhiteSpace(state.Name)) state.Name = Village.DefaultName;
         return state;
     }
 

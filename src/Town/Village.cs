@@ -100,7 +100,7 @@ namespace HeroesHaveJobs.Core.Town
 
             foreach (var currency in data.Economy.Currencies)
             {
-                if (currency.Id == "currency.gold") state.Gold = currency.StartingAmount;
+                if (currency.Id == Currencies.Gold) state.Gold = currency.StartingAmount;
             }
 
             foreach (var start in data.Rules.Village.StartingItems)
@@ -166,8 +166,8 @@ namespace HeroesHaveJobs.Core.Town
             return total;
         }
 
-        public int PopulationCap => Effect("populationCap");
-        public int Beds => Effect("innBeds");
+        public int PopulationCap => Effect(BuildingEffects.PopulationCap);
+        public int Beds => Effect(BuildingEffects.InnBeds);
 
         /// <summary>Heroes in an Infirmary bed.</summary>
         public List<Hero> Sleepers => State.Heroes.Where(h => h.Activity == HeroActivity.Resting).ToList();
@@ -183,7 +183,7 @@ namespace HeroesHaveJobs.Core.Town
         public int GearStored => State.Inventory.Where(kv => kv.Value > 0 && IsGear(kv.Key)).Sum(kv => kv.Value);
 
         /// <summary>Total storage capacity granted by built buildings' <c>storeCapacity</c> effect.</summary>
-        public int StoreCapacity => Math.Max(0, Effect("storeCapacity"));
+        public int StoreCapacity => Math.Max(0, Effect(BuildingEffects.StoreCapacity));
 
         /// <summary>StoreCapacity - GearStored, clamped at zero.</summary>
         public int FreeStoreSlots => Math.Max(0, StoreCapacity - GearStored);
@@ -273,7 +273,7 @@ namespace HeroesHaveJobs.Core.Town
         {
             var at = b.At(level);
             if (at == null || (professionId != null && !b.AllowsProfession(professionId))) return 0;
-            return at.Effect("workers");
+            return at.Effect(BuildingEffects.Workers);
         }
 
         public List<Hero> Workers(string buildingId, string professionId = null) =>
@@ -653,14 +653,14 @@ namespace HeroesHaveJobs.Core.Town
 
         /// <summary>How many visitors the village has room for: the visitorSlots effect, at least
         /// one.</summary>
-        public int VisitorSlots => Math.Max(1, Effect("visitorSlots"));
+        public int VisitorSlots => Math.Max(1, Effect(BuildingEffects.VisitorSlots));
 
         /// <summary>Top of the visitorSlots chain. 1 when the data has no such line.</summary>
         public int VisitorSlotsMax =>
             Data.BuildingList
                 .Where(b => b.Category == BuildingCategory.Visitors)
                 .SelectMany(b => b.Levels)
-                .Select(l => l.Effect("visitorSlots"))
+                .Select(l => l.Effect(BuildingEffects.VisitorSlots))
                 .DefaultIfEmpty(1)
                 .Max();
 
@@ -670,7 +670,7 @@ namespace HeroesHaveJobs.Core.Town
             Data.BuildingList
                 .Where(b => b.Category == BuildingCategory.Visitors)
                 .SelectMany(b => b.Levels)
-                .Where(l => l.Effect("visitorSlots") > slot)
+                .Where(l => l.Effect(BuildingEffects.VisitorSlots) > slot)
                 .Select(l => l.Level)
                 .DefaultIfEmpty(0)
                 .Min();
@@ -972,7 +972,7 @@ namespace HeroesHaveJobs.Core.Town
         // ---------------- healing ----------------
 
         /// <summary>Healing potions a use takes.</summary>
-        public int PotionsPerHeal => Math.Max(1, Effect("potionsPerHeal"));
+        public int PotionsPerHeal => Math.Max(1, Effect(BuildingEffects.PotionsPerHeal));
 
         /// <summary>Healing potions on hand.</summary>
         public int Potions => !string.IsNullOrEmpty(Exp.Potion?.Item) ? Count(Exp.Potion.Item) : 0;
