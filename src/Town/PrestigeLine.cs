@@ -1,5 +1,3 @@
-using HeroesHaveJobs.Core.Util;
-
 namespace HeroesHaveJobs.Core.Town;
 
 /// <summary>A count of something and the prestige it is worth.</summary>

@@ -32,7 +32,7 @@ namespace HeroesHaveJobs.Core.Town
                 Made.GroupBy(kv => v.Item(kv.Key).ItemType ?? kv.Key).Select(g =>
                     $"{g.Sum(kv => kv.Value)} {(v.Data.ItemTypes.TryGetValue(g.Key, out var t) ? t.Name : v.Item(g.Key).Name)}"));
             string item = null;
-            if (!string.IsNullOrEmpty(InputItem) && v.Data.Items.TryGetValue(InputItem, out var iti)) item = iti.Name;
+            if (!string.IsNullOrEmpty(InputItem) && v.Data.Items.TryGetValue(InputItem, out var input)) item = input.Name;
             var from = Used > 0 && item != null ? $" from {Used} {item}" : "";
             // A full storehouse takes precedence over running out, so the sentence gives only one
             // reason.

@@ -1801,7 +1801,7 @@ namespace HeroesHaveJobs.Core.Town
                         : phase == ExpeditionPhase.Outbound ? along
                         : 1f - along;
             var legSeconds = Math.Max(1, TravelStepsTo(run.Node)) * Exp.SecondsPerMapStep;
-            var backSeconds = Math.Max(20, (int)Math.Ceiling((double)(legSeconds * Math.Max(0.15f, outward))));
+            var backSeconds = Math.Max(20, (int)Math.Ceiling(legSeconds * Math.Max(0.15f, outward)));
             var rest = 1f - outward;
             var startAt = 0.6 + 0.4 * rest;
             var left = 1d - startAt;
