@@ -14,15 +14,15 @@ namespace HeroesHaveJobs.Core.Town
     /// <see cref="VillageState"/>. 
     /// To run a village, first load the game's data:
     /// <code>
-    /// var data = GameData.Load("Data");
+    /// var data = GameData.Load(new DirectoryDataSource("data"));
     /// </code>
     /// Now you can either create a village
     /// <code>
-    /// var village = Village.NewGame(data, seed: 1234, now: Now.Unix);
+    /// var village = Village.NewGame(data, seed: 1234, now: DateTimeOffset.UtcNow.ToUnixTimeSeconds());
     /// </code>
     /// or bring one back
     /// <code>
-    /// var village = Village.Load(data, State);
+    /// var village = Village.Load(data, state);
     /// </code>
     /// For example...
     /// <list type="bullet">

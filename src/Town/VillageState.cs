@@ -104,7 +104,7 @@ namespace HeroesHaveJobs.Core.Town
         public long DiedAt;
     }
 
-    // Equippable. Type names a slot kind ("weapon", "head", "body"), not an item id.
+    // Equippable. Type is an item type id ("item_type.sword"), not an item id.
     public sealed class Gear
     {
         public string Type;
